@@ -390,6 +390,10 @@ namespace USBHID
                                         myUSB.prepareforoverlappedtransfer();
 
                                         setConnectionState(true);
+
+                                        dataReadingThread = new Thread(new ThreadStart(readData));
+                                        dataReadingThread.IsBackground = true;
+                                        dataReadingThread.Start();
                                     }
                                 }
                                 else
@@ -427,7 +431,10 @@ namespace USBHID
 
             while (!Done)
             {
-                Done = myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+                Done = !myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+
+                if (Done)
+                    break;
 
                 myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, 0);
                 requiredSize = devicePathSize;
@@ -495,7 +502,10 @@ namespace USBHID
 
             while (!Done)
             {
-                Done = myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+                Done = !myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+
+                if (Done)
+                    break;
 
                 myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, 0);
                 requiredSize = devicePathSize;
@@ -641,7 +651,10 @@ namespace USBHID
 
             while (!Done)
             {
-                Done = myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+                Done = !myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
+
+                if (Done)
+                    break;
 
                 myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, 0);
                 requiredSize = devicePathSize;
@@ -703,6 +716,28 @@ namespace USBHID
         #endregion
 
         protected Thread dataReadingThread;
+
+        /// <summary>
+        /// Runs on dataReadingThread and adds each input report read on the read handle to
+        /// USBDevice.usbBuffer, until a read fails because the handle was closed or the device is
+        /// gone.
+        /// </summary>
+        private void readData()
+        {
+            int readHandle = myUSB.HidReadHandle;
+            int bytesRead = 0;
+            byte[] report = new byte[33];
+
+            while (USBQuavelor.ReadFile(readHandle, ref report[0], report.Length, ref bytesRead, ref myUSB.HIDOverlapped) != 0)
+            {
+                lock (USBDevice.usbBuffer.SyncRoot)
+                {
+                    USBDevice.usbBuffer.Add(report);
+                }
+
+                report = new byte[33];
+            }
+        }
 
         public static HIDDevice quavelor_hid;
 
