@@ -3,7 +3,7 @@
 # from socat as the serial port. Then prints what the serial port and the printer received.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-command -v socat >/dev/null || { apt-get update -qq && apt-get install -y -qq socat >/dev/null; }
+command -v socat >/dev/null && command -v gcc >/dev/null || { apt-get update -qq && apt-get install -y -qq socat gcc >/dev/null; }
 bash stubs/build.sh
 run=$(mktemp -d)
 
