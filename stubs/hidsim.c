@@ -70,6 +70,16 @@ static int handle_device(int h, device *dev)
     return h > 0 && h < next_handle && handle_open[h] && handle_path[h] && find_device(handle_path[h], 0, dev);
 }
 
+static int locked_handle_device(int h, device *dev)
+{
+    int found;
+
+    pthread_mutex_lock(&lock);
+    found = handle_device(h, dev);
+    pthread_mutex_unlock(&lock);
+    return found;
+}
+
 static int new_handle(const char *path)
 {
     int h = -1;
@@ -127,9 +137,7 @@ unsigned char HidD_GetAttributes(int HidDeviceObject, HIDD_ATTRIBUTES *Attribute
     device dev;
     int found;
 
-    pthread_mutex_lock(&lock);
-    found = handle_device(HidDeviceObject, &dev);
-    pthread_mutex_unlock(&lock);
+    found = locked_handle_device(HidDeviceObject, &dev);
     if (found)
     {
         Attributes->VendorID = dev.vid;
@@ -145,9 +153,7 @@ unsigned char HidD_GetSerialNumberString(int HidDeviceObject, unsigned char *Buf
     device dev;
     int found, i;
 
-    pthread_mutex_lock(&lock);
-    found = handle_device(HidDeviceObject, &dev);
-    pthread_mutex_unlock(&lock);
+    found = locked_handle_device(HidDeviceObject, &dev);
     if (!found || BufferLength < 2 * ((int)strlen(dev.serial) + 1))
         return 0;
     for (i = 0; i <= (int)strlen(dev.serial); i++)
@@ -164,9 +170,7 @@ unsigned char HidD_GetInputReport(int HidDeviceObject, unsigned char *lpReportBu
     device dev;
     int found;
 
-    pthread_mutex_lock(&lock);
-    found = handle_device(HidDeviceObject, &dev);
-    pthread_mutex_unlock(&lock);
+    found = locked_handle_device(HidDeviceObject, &dev);
     if (!found || ReportBufferLength < 2)
         return 0;
     memset(lpReportBuffer, 0, ReportBufferLength);
