@@ -155,6 +155,12 @@ namespace QuavelorDriver.Tests
             Assert.Equal(PathOf(1, "0201"), device.getDevicePath());
             Assert.Equal("1001", device.get_serial_number().TrimEnd('\0'));
 
+            device.setDeviceData("vid_0a43&pid_0202", "");
+            Assert.True(device.connectDevice());
+            Assert.Equal(PathOf(2, "0202"), device.getDevicePath());
+            Assert.True(device.writeData(new byte[] { 0x1B, 0x41 }));
+            Assert.Equal(new byte[] { 0, 0x1B, 0x41 }.Concat(new byte[30]), File.ReadAllBytes(Path.Combine(dir, "1002.out")));
+
             device.setDeviceData("vid_1234", "");
             Assert.False(device.connectDevice());
 

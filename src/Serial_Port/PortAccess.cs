@@ -75,7 +75,7 @@ namespace Serial_Port
                         break;
 
                     case 10:
-                        if (version.Revision.ToString() == "2222A")
+                        if (version.Build == 2222)
                             OSName = "98SE";
                         else
                             OSName = "98";
@@ -201,7 +201,7 @@ namespace Serial_Port
         /// <summary>
         /// Reads one record per line as "port,baud,logicalname,default" and returns how many were
         /// stored. Lines are split on CR and must end in CR LF. A last line with no CR is not read,
-        /// and a line with fewer than two commas is skipped. A fourth field other than true or
+        /// and a line with fewer than three commas is skipped. A fourth field other than true or
         /// false makes Convert.ToBoolean throw. For example, "COM1,9600,Printer1,true\r\n" gives
         /// PortName "COM1", BaudRate "9600", LogicalName "Printer1" and DefaultDevice true.
         /// </summary>
@@ -243,10 +243,13 @@ namespace Serial_Port
                                 {
                                     cash_device_end = buffer.IndexOf(",", cash_device_start + 1);
 
-                                    TalsaTia.QuavelorPrinterSO.File_Table[file_index].PortName = buffer.Substring(0, port_end);
-                                    TalsaTia.QuavelorPrinterSO.File_Table[file_index].BaudRate = buffer.Substring(port_end + 1, baud_end - (port_end + 1));
-                                    TalsaTia.QuavelorPrinterSO.File_Table[file_index].LogicalName = buffer.Substring(baud_end + 1, cash_device_end - (baud_end + 1));
-                                    TalsaTia.QuavelorPrinterSO.File_Table[file_index++].DefaultDevice = Convert.ToBoolean(buffer.Substring(cash_device_end + 1, buffer.Length - (cash_device_end + 1)));
+                                    if (cash_device_end != -1)
+                                    {
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index].PortName = buffer.Substring(0, port_end);
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index].BaudRate = buffer.Substring(port_end + 1, baud_end - (port_end + 1));
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index].LogicalName = buffer.Substring(baud_end + 1, cash_device_end - (baud_end + 1));
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index++].DefaultDevice = Convert.ToBoolean(buffer.Substring(cash_device_end + 1, buffer.Length - (cash_device_end + 1)));
+                                    }
                                 }
                             }
 

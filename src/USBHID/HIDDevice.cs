@@ -109,7 +109,8 @@ namespace USBHID
         /// <summary>
         /// Returns byte 1 of the input report, from 0 to 255, or -1 when the request fails.
         /// Is_Printer_Online treats only -1 as offline. This reads on HidWriteHandle, which is only
-        /// set once Find_HID_Printers has matched a serial number.
+        /// set once Find_HID_Printers has matched a serial number or connectDevice has opened a
+        /// device.
         /// </summary>
         public static int get_HID_Status()
         {
@@ -172,6 +173,8 @@ namespace USBHID
                 // the same root.
                 lock (USBDevice.usbBuffer.SyncRoot)
                 {
+                    buffer_count = USBDevice.usbBuffer.Count;
+
                     for (i = 0; i < buffer_count; i++)
                     {
                         buffer = (byte[])USBDevice.usbBuffer[i];
@@ -368,6 +371,7 @@ namespace USBHID
                                     ptr++;
 
                                     myUSB.CT_CloseHandle(myUSB.HidHandle);
+                                    myUSB.HidHandle = -1;
                                 }
                                 else if (sn == sn_flag)
                                 {
@@ -399,6 +403,7 @@ namespace USBHID
                                 else
                                 {
                                     myUSB.CT_CloseHandle(myUSB.HidHandle);
+                                    myUSB.HidHandle = -1;
                                     ptr = -1;
                                 }
                             }
@@ -455,6 +460,7 @@ namespace USBHID
                     myUSB.CT_SetupDiGetDeviceInterfaceDetailx(ref devicePathSize, requiredSize);
 
                     myUSB.CT_CreateFile(devicePath);
+                    myUSB.HidWriteHandle = myUSB.HidHandle;
 
                     break;
                 }
@@ -569,6 +575,8 @@ namespace USBHID
                         OutputReport outReport = new OutputReport();
                         status = outReport.Write(outputReportBuffer1, myUSB.HidWriteHandle);
 
+                        if (!status)
+                            break;
 
                     }
 
@@ -693,14 +701,14 @@ namespace USBHID
 
         /// <summary>
         /// The handles belong to the shared myUSB, so disposing any one instance closes them for
-        /// all. A handle of -1 is skipped, and the disposed flag only stops a second dispose of
-        /// this same instance.
+        /// all. A handle of -1 is skipped, and so is HidHandle when it is also the write handle. The
+        /// disposed flag only stops a second dispose of this same instance.
         /// </summary>
         protected void Dispose(bool disposeManagedResources)
         {
             if (!this.disposed)
             {
-                if (myUSB.HidHandle != -1)
+                if (myUSB.HidHandle != -1 && myUSB.HidHandle != myUSB.HidWriteHandle)
                     myUSB.CT_CloseHandle(myUSB.HidHandle);
                 if (myUSB.HidReadHandle != -1)
                     myUSB.CT_CloseHandle(myUSB.HidReadHandle);

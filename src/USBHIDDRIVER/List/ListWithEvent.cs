@@ -53,8 +53,7 @@ namespace USBHIDDRIVER.List
         protected virtual void OnChanged(EventArgs e)
         {
             // Only Add is overridden here, so Insert, Remove and Clear raise nothing.
-            if (_changed != null)
-                _changed(this, e);
+            _changed?.Invoke(this, e);
         }
 
         /// <summary>
