@@ -128,7 +128,7 @@ namespace Serial_Port
 
             // The prefix is always added, so an unknown system comes back as "Windows
             // Undetermined".
-            return OSName = "Windows " + OSName;
+            return "Windows " + OSName;
         }
 
         public static void Close_Serial()
@@ -207,13 +207,12 @@ namespace Serial_Port
         /// </summary>
         public static int read_prop_file()
         {
-            int stub = 0;
             string full_path = so_dir + backslash + QuavelorSOFileName;
             string buffer = "";
             int line_start = 0, line_end = 0;
             int port_start = 0, port_end = 0;
             int baud_start = 0, baud_end = 0;
-            int cash_device_start = 0, cash_device_end = 0;
+            int logical_name_start = 0, logical_name_end = 0;
             int file_index = 0;
 
             if (System.IO.File.Exists(full_path))
@@ -224,11 +223,11 @@ namespace Serial_Port
                 {
                     while (line_end != -1)
                     {
-                        line_end = contents.IndexOf(CR, stub);
+                        line_end = contents.IndexOf(CR, line_start);
 
                         if (line_end != -1)
                         {
-                            buffer = contents.Substring(stub, line_end - stub);
+                            buffer = contents.Substring(line_start, line_end - line_start);
 
                             port_start = 0;
                             // Each comma's index is also where the search for the next comma
@@ -237,24 +236,24 @@ namespace Serial_Port
 
                             if (port_end != -1)
                             {
-                                cash_device_start = baud_end = buffer.IndexOf(",", baud_start + 1);
+                                logical_name_start = baud_end = buffer.IndexOf(",", baud_start + 1);
 
                                 if (baud_end != -1)
                                 {
-                                    cash_device_end = buffer.IndexOf(",", cash_device_start + 1);
+                                    logical_name_end = buffer.IndexOf(",", logical_name_start + 1);
 
-                                    if (cash_device_end != -1)
+                                    if (logical_name_end != -1)
                                     {
                                         TalsaTia.QuavelorPrinterSO.File_Table[file_index].PortName = buffer.Substring(0, port_end);
                                         TalsaTia.QuavelorPrinterSO.File_Table[file_index].BaudRate = buffer.Substring(port_end + 1, baud_end - (port_end + 1));
-                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index].LogicalName = buffer.Substring(baud_end + 1, cash_device_end - (baud_end + 1));
-                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index++].DefaultDevice = Convert.ToBoolean(buffer.Substring(cash_device_end + 1, buffer.Length - (cash_device_end + 1)));
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index].LogicalName = buffer.Substring(baud_end + 1, logical_name_end - (baud_end + 1));
+                                        TalsaTia.QuavelorPrinterSO.File_Table[file_index++].DefaultDevice = Convert.ToBoolean(buffer.Substring(logical_name_end + 1, buffer.Length - (logical_name_end + 1)));
                                     }
                                 }
                             }
 
                             // Skips the CR and the LF taken to follow it.
-                            stub = line_end + 2;
+                            line_start = line_end + 2;
                         }
                     }
                 }
