@@ -53,16 +53,12 @@ namespace USBHID
         /// </summary>
         public static int Find_HIDs(int sn)
         {
-            int stat = quavelor_hid.Find_HID_Printers(sn);
-
-            return stat;
+            return quavelor_hid.Find_HID_Printers(sn);
         }
 
         public static int HID_Status()
         {
-            int res = get_HID_Status();
-
-            return res;
+            return get_HID_Status();
         }
 
         #endregion
@@ -138,9 +134,7 @@ namespace USBHID
         /// </summary>
         public static void write_HID(string command)
         {
-            byte[] buffer = new byte[command.Length];
-
-            buffer = System.Text.Encoding.ASCII.GetBytes(command);
+            byte[] buffer = System.Text.Encoding.ASCII.GetBytes(command);
 
             quavelor_hid.writeData(buffer);
         }
@@ -160,7 +154,7 @@ namespace USBHID
         public static string read_HID()
         {
             string response = "";
-            byte[] buffer = new byte[33];
+            byte[] buffer;
             string ret_val = "";
             int buffer_count = USBDevice.usbBuffer.Count;
             int i;
@@ -344,9 +338,7 @@ namespace USBHID
                         requiredSize = 0;
                         devicePathSize = 0;
                         status = myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, requiredSize);
-                        status = false;
                         status = myUSB.CT_SetupDiGetDeviceInterfaceDetailx(ref devicePathSize, requiredSize);
-                        status = false;
 
                         file_result = myUSB.CT_CreateFile(devicePath);
 
@@ -449,7 +441,7 @@ namespace USBHID
 
                 if (myUSB.DevicePathName.IndexOf(fullVendorString) > 0)
                 {
-                    this.deviceCount = System.Convert.ToUInt32(devIndex);
+                    this.deviceCount = devIndex;
                     this.devicePath = myUSB.DevicePathName;
                     deviceFound = true;
 
@@ -568,7 +560,7 @@ namespace USBHID
                             }
                             else
                             {
-                                outputReportBuffer1[reportLocation_Dest] = (byte)0;
+                                outputReportBuffer1[reportLocation_Dest] = 0;
                             }
                         }
 
@@ -655,7 +647,6 @@ namespace USBHID
             uint devIndex = 0;
             uint requiredSize = 0;
             uint devicePathSize = 0;
-            int numDevices = 0;
 
             while (!Done)
             {
@@ -674,7 +665,6 @@ namespace USBHID
                 if (myUSB.DevicePathName.IndexOf(fullVendorString) > 0)
                 {
                     devicePathName.Add(myUSB.DevicePathName);
-                    numDevices++;
                 }
                 devIndex++;
             }
