@@ -291,14 +291,14 @@ namespace USBHID
         private int Find_HID_Printers(int sn_flag)
         {
             bool done = false;
-            deviceCount = 0;
+            deviceIndex = 0;
             devicePath = string.Empty;
 
             string serial_number;
             bool status;
             int file_result = -1;
 
-            uint Bytes = 0;
+            uint devIndex = 0;
             uint requiredSize = 0;
             uint devicePathSize = 0;
 
@@ -313,7 +313,7 @@ namespace USBHID
 
             do
             {
-                status = myUSB.CT_SetupDiEnumDeviceInterfaces(Bytes);
+                status = myUSB.CT_SetupDiEnumDeviceInterfaces(devIndex);
 
                 if (status == false)
                     done = true;
@@ -332,9 +332,9 @@ namespace USBHID
                     // The match is case-sensitive, so the path must contain the lowercase form.
                     if (myUSB.DevicePathName.IndexOf(value) > 0)
                     {
-                        deviceCount = Bytes;
+                        deviceIndex = devIndex;
                         devicePath = myUSB.DevicePathName;
-                        myUSB.CT_SetupDiEnumDeviceInterfaces(deviceCount);
+                        myUSB.CT_SetupDiEnumDeviceInterfaces(deviceIndex);
                         requiredSize = 0;
                         devicePathSize = 0;
                         status = myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, requiredSize);
@@ -402,7 +402,7 @@ namespace USBHID
                         }
                     }
 
-                    Bytes++;
+                    devIndex++;
                 }
             } while (!done);
 
@@ -415,7 +415,7 @@ namespace USBHID
         private bool searchDevice()
         {
             bool deviceFound = false;
-            deviceCount = 0;
+            deviceIndex = 0;
             devicePath = string.Empty;
 
             myUSB.CT_HidGuid();
@@ -441,11 +441,11 @@ namespace USBHID
 
                 if (myUSB.DevicePathName.IndexOf(fullVendorString) > 0)
                 {
-                    this.deviceCount = devIndex;
+                    this.deviceIndex = devIndex;
                     this.devicePath = myUSB.DevicePathName;
                     deviceFound = true;
 
-                    myUSB.CT_SetupDiEnumDeviceInterfaces(deviceCount);
+                    myUSB.CT_SetupDiEnumDeviceInterfaces(deviceIndex);
                     requiredSize = 0;
                     devicePathSize = 0;
                     myUSB.CT_SetupDiGetDeviceInterfaceDetail(ref devicePathSize, requiredSize);
@@ -468,7 +468,7 @@ namespace USBHID
 
         #region Public HID Methods
 
-        private uint deviceCount;
+        private uint deviceIndex;
         private bool connectionState;
 
         private string vendorID;
@@ -486,7 +486,7 @@ namespace USBHID
         /// </summary>
         public int getDevice()
         {
-            deviceCount = 0;
+            deviceIndex = 0;
             devicePath = string.Empty;
 
             myUSB.CT_HidGuid();
@@ -536,36 +536,36 @@ namespace USBHID
                 {
                     #region OutputReport
 
-                    int reportLength1 = 33; //33
+                    int reportLength = 33;
                     int reportLocation_Src = 0;
 
                     while (reportLocation_Src < bDataToWrite.Length)
                     {
-                        byte[] outputReportBuffer1 = new byte[reportLength1];
+                        byte[] outputReportBuffer = new byte[reportLength];
 
                         // Report ID 0 is what HID expects when the device does not number its
                         // reports.
-                        outputReportBuffer1[0] = 0;
+                        outputReportBuffer[0] = 0;
 
                         int reportLocation_Dest;
 
-                        for (reportLocation_Dest = 1; reportLocation_Dest < outputReportBuffer1.Length; reportLocation_Dest++)
+                        for (reportLocation_Dest = 1; reportLocation_Dest < outputReportBuffer.Length; reportLocation_Dest++)
                         {
                             //check if data remains
                             if (reportLocation_Src < bDataToWrite.Length)
                             {
-                                outputReportBuffer1[reportLocation_Dest] = bDataToWrite[reportLocation_Src];
+                                outputReportBuffer[reportLocation_Dest] = bDataToWrite[reportLocation_Src];
 
                                 reportLocation_Src++;
                             }
                             else
                             {
-                                outputReportBuffer1[reportLocation_Dest] = 0;
+                                outputReportBuffer[reportLocation_Dest] = 0;
                             }
                         }
 
                         OutputReport outReport = new OutputReport();
-                        status = outReport.Write(outputReportBuffer1, myUSB.HidWriteHandle);
+                        status = outReport.Write(outputReportBuffer, myUSB.HidWriteHandle);
 
                         if (!status)
                             break;
@@ -637,7 +637,7 @@ namespace USBHID
         public List<string> getDevices()
         {
             List<string> devicePathName = new List<string>();
-            deviceCount = 0;
+            deviceIndex = 0;
             devicePath = string.Empty;
 
             myUSB.CT_HidGuid();
