@@ -363,7 +363,7 @@ namespace USBHID
                                     ptr++;
 
                                     myUSB.CT_CloseHandle(myUSB.HidHandle);
-                                    myUSB.HidHandle = -1;
+                                    myUSB.HidHandle = USBQuavelor.INVALID_HANDLE_VALUE;
                                 }
                                 else if (sn == sn_flag)
                                 {
@@ -381,7 +381,7 @@ namespace USBHID
                                     if (file_result == 1)
                                     {
                                         myUSB.HidReadHandle = myUSB.HidHandle;
-                                        myUSB.HidHandle = -1;
+                                        myUSB.HidHandle = USBQuavelor.INVALID_HANDLE_VALUE;
 
                                         myUSB.prepareforoverlappedtransfer();
 
@@ -395,7 +395,7 @@ namespace USBHID
                                 else
                                 {
                                     myUSB.CT_CloseHandle(myUSB.HidHandle);
-                                    myUSB.HidHandle = -1;
+                                    myUSB.HidHandle = USBQuavelor.INVALID_HANDLE_VALUE;
                                     ptr = -1;
                                 }
                             }
@@ -698,13 +698,13 @@ namespace USBHID
         {
             if (!this.disposed)
             {
-                if (myUSB.HidHandle != -1 && myUSB.HidHandle != myUSB.HidWriteHandle)
+                if (myUSB.HidHandle != USBQuavelor.INVALID_HANDLE_VALUE && myUSB.HidHandle != myUSB.HidWriteHandle)
                     myUSB.CT_CloseHandle(myUSB.HidHandle);
-                if (myUSB.HidReadHandle != -1)
+                if (myUSB.HidReadHandle != USBQuavelor.INVALID_HANDLE_VALUE)
                     myUSB.CT_CloseHandle(myUSB.HidReadHandle);
-                if (myUSB.HidWriteHandle != -1)
+                if (myUSB.HidWriteHandle != USBQuavelor.INVALID_HANDLE_VALUE)
                     myUSB.CT_CloseHandle(myUSB.HidWriteHandle);
-                if (myUSB.hDevInfo != -1)
+                if (myUSB.hDevInfo != USBQuavelor.INVALID_HANDLE_VALUE)
                     myUSB.CT_SetupDiDestroyDeviceInfoList();
 
                 this.disposed = true;
