@@ -22,27 +22,27 @@ namespace USBHIDDRIVER.List
         {
             add
             {
-                EventHandler original, other, newHandler;
+                EventHandler original, updated, current;
 
                 do
                 {
                     original = _changed;
-                    other = (EventHandler)Delegate.Combine(original, value);
-                    newHandler = (EventHandler)System.Threading.Interlocked.CompareExchange(ref _changed, other, original);
-                } while (newHandler != original);
+                    updated = (EventHandler)Delegate.Combine(original, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref _changed, updated, original);
+                } while (current != original);
 
             }
 
             remove
             {
-                EventHandler original, other, newHandler;
+                EventHandler original, updated, current;
 
                 do
                 {
                     original = _changed;
-                    other = (EventHandler)Delegate.Remove(original, value);
-                    newHandler = (EventHandler)System.Threading.Interlocked.CompareExchange(ref _changed, other, original);
-                } while (newHandler != original);
+                    updated = (EventHandler)Delegate.Remove(original, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref _changed, updated, original);
+                } while (current != original);
             }
         }
 
